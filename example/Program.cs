@@ -25,14 +25,15 @@ namespace Example
 
         public static ApplicationSession Session => (ApplicationSession)ServiceProvider.Instance.GetObject(typeof(ApplicationSession));
 
+        public static string SettingsConnectionString => (string)XElement.Load(Path.Combine(ExtensionFolder, "PISettings.xml")).Element("ConnectionString");
+
         /// <summary>
         /// The stand-in on the port that the plug-in's settings name, serving a fresh store
         /// database made by the stubs' script.
         /// </summary>
         public static SqlServerStandIn StartDatabase()
         {
-            string connectionString = (string)XElement.Load(Path.Combine(ExtensionFolder, "PISettings.xml")).Element("ConnectionString");
-            int port = int.Parse(new SqlConnectionStringBuilder(connectionString).DataSource.Split(',')[1]);
+            int port = int.Parse(new SqlConnectionStringBuilder(SettingsConnectionString).DataSource.Split(',')[1]);
             return new SqlServerStandIn(port, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "store.sql")));
         }
 

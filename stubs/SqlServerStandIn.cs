@@ -90,7 +90,7 @@ namespace SqlServer
                                 // PRELOGIN: VERSION, and ENCRYPTION 2, not supported.
                                 0x12 => [0x00, 0, 11, 0, 6, 0x01, 0, 17, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 2],
                                 0x10 => LoginAck(),
-                                0x01 => Execute(db, Encoding.Unicode.GetString(data, BitConverter.ToInt32(data), data.Length - BitConverter.ToInt32(data)), [], false),
+                                0x01 => Execute(db, Encoding.Unicode.GetString(data.AsSpan(BitConverter.ToInt32(data))), [], false),
                                 0x03 => ExecuteSql(db, data),
                                 // Attention: acknowledged; every reply is already whole.
                                 0x06 => Tokens(w => Done(w, 0xFD, 0x20, 0, 0)),

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.IO;
 using System.Linq;
-using System.Xml.Linq;
 using Example;
 using MELDADEX.APP.Core.Shared;
 using MELDADEX.APP.Core.Shared.Models;
@@ -53,10 +51,8 @@ namespace Tests
         [Fact]
         public void Load_TakesTheSettingsConnectionStringAndTheConfiguredStore()
         {
-            string settings = (string)XElement.Load(Path.Combine(Host.ExtensionFolder, "PISettings.xml")).Element("ConnectionString");
-
-            Assert.Equal(settings, RHSettingsBase.ConnectionString);
-            Assert.Equal(settings, MELDADEXFlashBridge.Instance.ConnectionString);
+            Assert.Equal(Host.SettingsConnectionString, RHSettingsBase.ConnectionString);
+            Assert.Equal(Host.SettingsConnectionString, MELDADEXFlashBridge.Instance.ConnectionString);
             Assert.Equal(1, MELDADEXFlashBridge.Instance.OriginalSource);
             Assert.Equal(1, SyncGuidHelpers.StoreId);
         }
