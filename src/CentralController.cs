@@ -140,7 +140,11 @@ namespace MELDADEX.Central.PhysicalInventory.Extension
         {
             try
             {
-                _ = SyncGuidHelpers.GetStoreSyncGuidFromId(ApplicationSession.Configuration.StoreID);
+                // No Store row gives Guid.Empty rather than an error, and fails the check too.
+                if (SyncGuidHelpers.GetStoreSyncGuidFromId(ApplicationSession.Configuration.StoreID) == Guid.Empty)
+                {
+                    throw new Exception();
+                }
             }
             catch
             {

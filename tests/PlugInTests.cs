@@ -83,12 +83,14 @@ namespace Tests
             Assert.Single(job.ForeignFields);
         }
 
-        [Fact]
-        public void ItemQuantitySaved_ForAStoreWithoutSyncGuidThrowsAndHoldsNothing()
+        [Theory]
+        [InlineData(2)] // a Store row whose SyncGUID is NULL
+        [InlineData(3)] // no Store row
+        public void ItemQuantitySaved_ForAStoreWithoutSyncGuidThrowsAndHoldsNothing(int storeId)
         {
-            ApplicationSession.Configuration.StoreID = 2;
+            ApplicationSession.Configuration.StoreID = storeId;
 
-            Exception e = Assert.Throws<Exception>(() => Host.Session.onItemQuantitySaveAfter(new ItemQuantity { ItemId = 2, Quantity = 1 }, Quantity, 2));
+            Exception e = Assert.Throws<Exception>(() => Host.Session.onItemQuantitySaveAfter(new ItemQuantity { ItemId = 2, Quantity = 1 }, Quantity, storeId));
             Assert.StartsWith("This Store is not initialized", e.Message);
             Assert.Empty(Held);
         }
