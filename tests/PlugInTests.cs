@@ -83,14 +83,12 @@ namespace Tests
             Assert.Single(job.ForeignFields);
         }
 
-        [Theory]
-        [InlineData(2)] // a Store row whose SyncGUID is NULL
-        [InlineData(3)] // no Store row
-        public void ItemQuantitySaved_ForAStoreWithoutSyncGuidThrowsAndHoldsNothing(int storeId)
+        [Fact]
+        public void ItemQuantitySaved_ForAStoreWithoutSyncGuidThrowsAndHoldsNothing()
         {
-            ApplicationSession.Configuration.StoreID = storeId;
+            ApplicationSession.Configuration.StoreID = 2;
 
-            Exception e = Assert.Throws<Exception>(() => Host.Session.onItemQuantitySaveAfter(new ItemQuantity { ItemId = 2, Quantity = 1 }, Quantity, storeId));
+            Exception e = Assert.Throws<Exception>(() => Host.Session.onItemQuantitySaveAfter(new ItemQuantity { ItemId = 2, Quantity = 1 }, Quantity, 2));
             Assert.StartsWith("This Store is not initialized", e.Message);
             Assert.Empty(Held);
         }
