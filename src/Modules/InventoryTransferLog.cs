@@ -40,9 +40,8 @@ namespace MELDADEX.Central.PhysicalInventory.Extension.Modules
                 }
 
                 using RMHCClientJobGenerator generator = new(sqlConnection);
-                var relativeXmlPath = @"Extensions\MELDADEX.Central.PhysicalInventory.Extension\RuleFiles\V2\InventoryTransferLog.xml";
 
-                BusinessObject businessObject = generator.GenerateJob(relativeXmlPath.ToResolvedFilePathString(), JobOperation.Insert, MELDADEXFlashBridge.Instance.OriginalSource, [.. parameters]);
+                BusinessObject businessObject = generator.GenerateJob(RuleFiles.INVENTORY_TRANSFER_LOG_V2.ToResolvedFilePathString(), JobOperation.Insert, MELDADEXFlashBridge.Instance.OriginalSource, [.. parameters]);
 
                 businessObject.Name = string.Format("Inventory Transfer Log (Add {0} items)", parameters.Count);
 
@@ -121,10 +120,8 @@ namespace MELDADEX.Central.PhysicalInventory.Extension.Modules
 
                     using (RMHCClientJobGenerator generator = new(sqlConnection))
                     {
-                        var relativeXmlPath = @"Extensions\MELDADEX.Central.PhysicalInventory.Extension\RuleFiles\V2\InventoryTransferLog.xml";
-
                         BusinessObject businessObject = generator.GenerateJob(
-                            relativeXmlPath.ToResolvedFilePathString(),
+                            RuleFiles.INVENTORY_TRANSFER_LOG_V2.ToResolvedFilePathString(),
                             JobOperation.Insert,
                             MELDADEXFlashBridge.Instance.OriginalSource,
                             [.. parameters]);

@@ -36,9 +36,8 @@ namespace MELDADEX.Central.PhysicalInventory.Extension.Modules
                 List<object> parameters = new List<object>();
 
                 using RMHCClientJobGenerator generator = new(sqlConnection);
-                var relativeXmlPath = @"Extensions\MELDADEX.Central.PhysicalInventory.Extension\RuleFiles\V2\ItemQuantity.xml";
 
-                BusinessObject businessObject = generator.GenerateJob(relativeXmlPath.ToResolvedFilePathString(), JobOperation.Update, MELDADEXFlashBridge.Instance.OriginalSource, [.. parameters]);
+                BusinessObject businessObject = generator.GenerateJob(RuleFiles.ITEM_QUANTITY_V2.ToResolvedFilePathString(), JobOperation.Update, MELDADEXFlashBridge.Instance.OriginalSource, [.. parameters]);
 
                 Job job = new()
                 {
@@ -146,9 +145,8 @@ namespace MELDADEX.Central.PhysicalInventory.Extension.Modules
                 // every batch starts from the same job set.
                 using (RMHCClientJobGenerator generator = new(sqlConnection))
                 {
-                    var relativeXmlPath = @"Extensions\MELDADEX.Central.PhysicalInventory.Extension\RuleFiles\V2\ItemQuantity.xml";
                     originalBusinessObject = generator.GenerateJob(
-                        relativeXmlPath.ToResolvedFilePathString(),
+                        RuleFiles.ITEM_QUANTITY_V2.ToResolvedFilePathString(),
                         JobOperation.Update,
                         MELDADEXFlashBridge.Instance.OriginalSource,
                         []);
