@@ -52,7 +52,7 @@ namespace MELDADEX.Central.PhysicalInventory.Extension
             storeEntityFramework = new MELDADEXStoreEntityFramework(RHSettingsBase.ConnectionString);
             serviceProvider = ServiceProvider.Instance;
             appSession = serviceProvider.GetObject(typeof(ApplicationSession)) as ApplicationSession;
-            AppSettings settings = new(RHSettingsBase.ConnectionString);
+            new AppSettings(RHSettingsBase.ConnectionString);
             InitializeParameters();
 
             // Events are hooked only for SQL Server databases. With any other type the extension
