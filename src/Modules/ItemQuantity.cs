@@ -14,7 +14,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
-using Convert = System.Convert;
 using Field = MELDADEX.Communication.Core.Models.Field;
 namespace MELDADEX.Central.PhysicalInventory.Extension.Modules
 {
@@ -81,7 +80,7 @@ namespace MELDADEX.Central.PhysicalInventory.Extension.Modules
                             new Field.Field
                             {
                                 Name = "QuantityCommitted",
-                                Value = SqlValueHelper.ToSQLString(Convert.ToDouble(0)),
+                                Value = SqlValueHelper.ToSQLString(0d),
                                 Type = SqlDbType.Float
                             }
                         ]);
@@ -219,7 +218,7 @@ namespace MELDADEX.Central.PhysicalInventory.Extension.Modules
                                     // The value is formatted once and reused for both Quantity and
                                     // SnapShotQuantity.
                                     string quantityValueItem = SqlValueHelper.ToSQLString(item.Quantity);
-                                    string quantityCommittedValueItem = SqlValueHelper.ToSQLString(Convert.ToDouble(0));
+                                    string quantityCommittedValueItem = SqlValueHelper.ToSQLString(0d);
 
                                     job.Fields.AddRange(
                                         [
